@@ -41,26 +41,20 @@ public class InstallerTests : IDisposable
             Assert.True(File.Exists(Path.Combine(dir, f)), f);
     }
 
-    static Control Find(Control root, string text)
+    static Control Find(Control root, Func<Control, bool> match)
     {
-        if (root.Text == text) return root;
+        if (match(root)) return root;
         foreach (Control c in root.Controls)
         {
-            Control found = Find(c, text);
+            Control found = Find(c, match);
             if (found != null) return found;
         }
         return null;
     }
 
-    static T FindType<T>(Control root) where T : Control
+    static Control Find(Control root, string text)
     {
-        if (root is T) return (T)root;
-        foreach (Control c in root.Controls)
-        {
-            T found = FindType<T>(c);
-            if (found != null) return found;
-        }
-        return null;
+        return Find(root, c => c.Text == text);
     }
 
     [Fact]
@@ -103,7 +97,7 @@ public class InstallerTests : IDisposable
         w.Show();
         Button next = (Button)Find(w, "下一步");
         next.PerformClick();
-        FindType<TextBox>(w).Text = dir;
+        ((TextBox)Find(w, c => c is TextBox)).Text = dir;
         ((CheckBox)Find(w, "安装完成后运行 " + Installer.APP)).Checked = false;
         Assert.Equal("安装", next.Text);
         next.PerformClick();
@@ -159,7 +153,7 @@ public class InstallerTests : IDisposable
         {
             Application.Idle -= idle;
             Form w = Application.OpenForms.Cast<Form>().Single();
-            seen = FindType<TextBox>(w).Text;
+            seen = ((TextBox)Find(w, c => c is TextBox)).Text;
             back = Find(w, "上一步").Visible && Find(w, "安装").Visible;
             w.Close();
         };
