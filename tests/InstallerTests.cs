@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -87,6 +89,23 @@ public class InstallerTests : IDisposable
         try { Assert.Equal(1, Main("/S", "/D=" + Path.Combine(file, "app"), "/nolaunch")); }
         finally { Console.SetError(old); }
         Assert.StartsWith("install failed:", err.ToString());
+    }
+
+    [Fact]
+    public void SilentInstallLaunchesInstalledApp()
+    {
+        string exe = Path.Combine(scratch, "launch", "DalneRo.exe");
+        Assert.Equal(0, Main("/S", "/D=" + Path.GetDirectoryName(exe), "/nodesktop"));
+        Process app = null;
+        for (DateTime end = DateTime.Now.AddSeconds(10); app == null && DateTime.Now < end; Thread.Sleep(100))
+            app = Process.GetProcesses().FirstOrDefault(p => CommandLine(p).Contains(exe));
+        Assert.NotNull(app);
+        app.Kill();
+    }
+
+    static string CommandLine(Process p)
+    {
+        try { return File.ReadAllText("/proc/" + p.Id + "/cmdline"); } catch { return ""; }
     }
 
     [Fact]
