@@ -141,7 +141,7 @@ internal class Wizard : Form
         // 1 目录页
         Panel dirPage = NewPage();
         Add(dirPage, Heading("选择安装位置"), 26, 20);
-        Add(dirPage, Label2("安装到："), 28, 68);
+        Add(dirPage, PlainLabel("安装到："), 28, 68);
         txtDir = new TextBox();
         txtDir.SetBounds(28, 90, 400, 24);
         txtDir.Text = dir;
@@ -162,12 +162,12 @@ internal class Wizard : Form
         chkRun.SetBounds(28, 160, 300, 24);
         chkRun.Checked = wantLaunch;
         dirPage.Controls.Add(chkRun);
-        Add(dirPage, Label2("默认目录在当前用户下，无需管理员权限即可安装。"), 28, 200);
+        Add(dirPage, PlainLabel("默认目录在当前用户下，无需管理员权限即可安装。"), 28, 200);
 
         // 2 安装进度页
         Panel progressPage = NewPage();
         Add(progressPage, Heading("正在安装"), 26, 22);
-        status = Label2("准备安装...");
+        status = PlainLabel("准备安装...");
         Add(progressPage, status, 28, 80);
         bar = new ProgressBar();
         bar.SetBounds(28, 112, 496, 16);
@@ -228,7 +228,7 @@ internal class Wizard : Form
         };
     }
 
-    Label Label2(string t)
+    Label PlainLabel(string t)
     {
         return new Label
         {
@@ -240,7 +240,7 @@ internal class Wizard : Form
 
     Label NewTip(string t)
     {
-        Label l = Label2(t);
+        Label l = PlainLabel(t);
         l.ForeColor = Color.FromArgb(130, 135, 145);
         l.Location = new Point(28, 214);
         return l;
