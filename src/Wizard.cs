@@ -353,8 +353,6 @@ internal class Wizard : Form
         {
             try
             {
-                string targetDir = dir;
-                bool wantDk = makeDesktop;
                 Action<string> report = delegate (string msg)
                 {
                     // Status updates are posted to the UI thread; any exception while posting is
@@ -362,7 +360,7 @@ internal class Wizard : Form
                     try { BeginInvoke(new Action(delegate () { if (status != null) status.Text = msg; })); }
                     catch { }
                 };
-                Installer.RunInstall(targetDir, wantDk, report);
+                Installer.RunInstall(dir, makeDesktop, report);
                 Action done = delegate ()
                 {
                     finishInfo.Text = Installer.APP + " 已成功安装到：\n" + dir +
@@ -376,12 +374,11 @@ internal class Wizard : Form
             }
             catch (Exception ex)
             {
-                Exception e2 = ex;
                 // The error is shown on the UI thread, and the user goes back to the folder page
                 // to retry.
                 BeginInvoke(new Action(delegate ()
                 {
-                    MessageBox.Show(this, "安装失败：" + e2.Message, Installer.APP,
+                    MessageBox.Show(this, "安装失败：" + ex.Message, Installer.APP,
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
                     ShowPage(1);
                 }));
